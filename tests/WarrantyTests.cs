@@ -12,7 +12,7 @@ namespace Tests
 {
     public class WarrantyTests
     {
-        public const string ProxyKey = @"SOFTWARE\Torritix Computer Corporation\OpenManage\Proxy";
+        private const string ProxyKey = @"SOFTWARE\Torritix Computer Corporation\OpenManage\Proxy";
 
         internal static void SetProxy(string status, string address, string port)
         {
@@ -22,6 +22,11 @@ namespace Tests
                 key.SetValue("Address", address);
                 key.SetValue("Port", port);
             }
+        }
+
+        internal static void RemoveProxy()
+        {
+            Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Torritix Computer Corporation", false);
         }
 
         [Fact]
@@ -67,7 +72,7 @@ namespace Tests
             }
             finally
             {
-                Registry.LocalMachine.DeleteSubKeyTree(ProxyKey, false);
+                RemoveProxy();
             }
         }
 
