@@ -32,7 +32,15 @@ namespace PlatinumCaller
                 ClientConfiguration.UserProxy = new ProxySettings { Proxy = config.UserProxy };
             }
 
-            System.Configuration.ConfigurationManager.AppSettings.Set("DelayedStartInSeconds", "60");
+            try
+            {
+                System.Configuration.ConfigurationManager.AppSettings.Set("DelayedStartInSeconds", "60");
+            }
+            catch (Exception e)
+            {
+                System.Diagnostics.Trace.WriteLine(e);
+                System.Diagnostics.Trace.WriteLine(e.StackTrace);
+            }
 
             try
             {
