@@ -39,11 +39,15 @@ namespace Tests
         }
 
         // The queued lines, once there are count of them (async sends finish later), split into their fields.
+        // Read with FileShare.ReadWrite, so that the client can go on appending meanwhile.
         private static string[][] Queued(int count)
         {
-            for (int i = 0; i < 100 && (!File.Exists(QueueFile) || File.ReadAllLines(QueueFile).Length < count); i++)
-                Thread.Sleep(50);
-            return File.Exists(QueueFile) ? File.ReadAllLines(QueueFile).Select(line => line.Split('\t')).ToArray() : new string[0][];
+            var lines = new string[0];
+            for (int i = 0; i < 100 && lines.Length < count; i++, Thread.Sleep(50))
+                if (File.Exists(QueueFile))
+                    using (var reader = new StreamReader(new FileStream(QueueFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                        lines = reader.ReadToEnd().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            return lines.Select(line => line.Split('\t')).ToArray();
         }
 
         [Fact]
