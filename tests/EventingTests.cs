@@ -150,6 +150,8 @@ namespace Tests
         public void TamperedEventHistoryIsFound()
         {
             Assert.False(eventing.IsFileTampered(",,", Module));
+            Assert.False(eventing.IsFileTampered("", Module));
+            Assert.False(eventing.IsFileTampered(null, Module));
 
             File.WriteAllText(HistoryFile, "0cc175b9c0f1b6a831c399e269772661-20261211000000" + Environment.NewLine);
             string hash;

@@ -157,11 +157,11 @@ namespace PlatinumCaller
             var commonFolderPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
             var filepath = string.Empty;
             //Splitting by comma to get 3 unique Hash values for different SDK folders
-            string[] hashFiles = RegistryFileHashValue.Split(',');
-            //Getting unique hash value for each file and storing it in different variables
+            string[] hashFiles = (RegistryFileHashValue ?? string.Empty).Split(',');
+            //Getting unique hash value for each file and storing it in different variables; a missing one stays empty
             string sdkFileHash = hashFiles[0];
-            string sdkdataFileHash = hashFiles[1];
-            string sdkeventFileHash = hashFiles[2];
+            string sdkdataFileHash = hashFiles.Length > 1 ? hashFiles[1] : string.Empty;
+            string sdkeventFileHash = hashFiles.Length > 2 ? hashFiles[2] : string.Empty;
 
             switch (pathfolder)
             {
