@@ -1,6 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
-using Windows.Security.Principal;
+using System.Security.Principal;
 
 namespace dotnetwarrantydll.Interop
 {
@@ -34,14 +34,5 @@ namespace dotnetwarrantydll.Interop
         {
             TokenPrimary = 1
         }
-    }
-}
-
-namespace Windows.Security.Principal
-{
-    public enum TokenAccessLevels : uint
-    {
-        Duplicate = 0x0002,
-        AllAccess = 0xF01FF
     }
 }

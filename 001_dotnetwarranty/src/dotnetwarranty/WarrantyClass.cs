@@ -287,7 +287,7 @@ namespace dotnetwarrantydll
 
             IntPtr ProcessHandle;
             if (Interop.AdvAPI.OpenProcessToken(process.Handle,
-                Windows.Security.Principal.TokenAccessLevels.Duplicate, out ProcessHandle))
+                System.Security.Principal.TokenAccessLevels.Duplicate, out ProcessHandle))
             {
 
                 Interop.Global.SECURITY_ATTRIBUTES sa = new Interop.Global.SECURITY_ATTRIBUTES();
@@ -295,7 +295,7 @@ namespace dotnetwarrantydll
 
                 if (!Interop.AdvAPI.DuplicateTokenEx(
                     ProcessHandle,
-                    Windows.Security.Principal.TokenAccessLevels.AllAccess,
+                    System.Security.Principal.TokenAccessLevels.AllAccess,
                     ref sa,
                     Interop.Global.SECURITY_IMPERSONATION_LEVEL.SecurityImpersonation,
                     Interop.Global.TOKEN_TYPE.TokenPrimary,
