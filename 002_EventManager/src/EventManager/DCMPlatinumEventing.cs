@@ -338,7 +338,6 @@ namespace PlatinumCaller
                             {
                                 index++;
                                 var hashedValue = line.Split('-')[0];
-                                var hashedTimeStamp = line.Split('-')[1];
                                 if (hashedValue.Equals(hashValue))
                                 {
                                     returnValue = false;
@@ -359,7 +358,6 @@ namespace PlatinumCaller
                             {
                                 index++;
                                 var hashedValue = line.Split('-')[0];
-                                var hashedTimeStamp = line.Split('-')[1];
                                 if (hashedValue.Equals(hashValue))
                                 {
                                     returnValue = false;
@@ -380,7 +378,6 @@ namespace PlatinumCaller
                             {
                                 index++;
                                 var hashedValue = line.Split('-')[0];
-                                var hashedTimeStamp = line.Split('-')[1];
                                 if (hashedValue.Equals(hashValue))
                                 {
                                     returnValue = false;
@@ -407,10 +404,9 @@ namespace PlatinumCaller
 
                 if (returnValue)
                 {
-                    var a = hashValue + "-" + DateTime.UtcNow.ToString("yyyyMMddHHmmss");
                     try
                     {
-                        File.AppendAllText(filepath, a + Environment.NewLine);
+                        File.AppendAllText(filepath, hashValue + "-" + DateTime.UtcNow.ToString("yyyyMMddHHmmss") + Environment.NewLine);
                     }
                     catch (Exception)
                     {
@@ -710,18 +706,17 @@ namespace PlatinumCaller
             {
                 Trace.WriteLine("Failed to get Bood Mode Information");
             }
+
+            _systemInformation = new SystemInformation
             {
-                _systemInformation = new SystemInformation
-                {
-                    OSName = osName,
-                    OSArchitecture = osArch,
-                    SystemBus = sysBus,
-                    ProcessorMfg = processorMfg,
-                    BiosVersion = biosVersion,
-                    SmbiosVersion = smbiosVersion,
-                    BiosMode = biosMode
-                };
-            }
+                OSName = osName,
+                OSArchitecture = osArch,
+                SystemBus = sysBus,
+                ProcessorMfg = processorMfg,
+                BiosVersion = biosVersion,
+                SmbiosVersion = smbiosVersion,
+                BiosMode = biosMode
+            };
         }
 
         public void Dispose()
