@@ -49,7 +49,7 @@ namespace PlatinumCaller
             }
             catch (ArgumentException ex)
             {
-                System.Diagnostics.Trace.WriteLine((ex.Message));
+                System.Diagnostics.Trace.WriteLine(ex.Message);
             }
 
             Client.ScheduleStart();
@@ -88,10 +88,10 @@ namespace PlatinumCaller
             }
             else if (e.ExceptionDetails.GetType() == typeof(JobExecutionException))
             {
-                if ((e.ExceptionDetails.InnerException)?.GetType() == typeof(SchedulerException))
+                if (e.ExceptionDetails.InnerException?.GetType() == typeof(SchedulerException))
                 {
-                    if ((e.ExceptionDetails.InnerException.InnerException)?.GetType() == typeof(ProxySettingException) ||
-                        (e.ExceptionDetails.InnerException.InnerException)?.GetType() == typeof(FolderPathException))
+                    if (e.ExceptionDetails.InnerException.InnerException?.GetType() == typeof(ProxySettingException) ||
+                        e.ExceptionDetails.InnerException.InnerException?.GetType() == typeof(FolderPathException))
                     {
                         SDKThrewException = true;
                         System.Diagnostics.Trace.WriteLine("Scheduler Exception.");
