@@ -88,7 +88,7 @@ namespace dotnetwarrantydll
 
         public Ini(string IniPathName = null)
         {
-            PathName = new FileInfo(IniPathName).FullName.ToString();
+            PathName = new FileInfo(IniPathName).FullName;
         }
 
         public string Read(string KeyName, string SectionName = null)
@@ -256,13 +256,13 @@ namespace dotnetwarrantydll
             if (!_useDCMProxy)
                 return proxy; // null
 
-            Int32 iIntResult = 80; // Default to port 80
+            Int32 proxyPortNumber = 80; // Default to port 80
 
-            if (Int32.TryParse(_proxyPort, out iIntResult))
+            if (Int32.TryParse(_proxyPort, out proxyPortNumber))
             {
                 try
                 {
-                    proxy = new WebProxy(_proxyHostname, iIntResult);
+                    proxy = new WebProxy(_proxyHostname, proxyPortNumber);
                 }
                 catch (Exception exception)
                 {
@@ -393,9 +393,9 @@ namespace dotnetwarrantydll
 
                 Console.WriteLine(responseBody);
 
-                foreach (var milestone in JArray.Parse(responseBody))
+                foreach (var asset in JArray.Parse(responseBody))
                 {
-                    if (milestone.Value<bool>("invalid"))
+                    if (asset.Value<bool>("invalid"))
                     {
                         Console.WriteLine("\nInvalid ServiceTag");
                         throw new Exception("Invalid ServiceTag"); 
